@@ -146,7 +146,7 @@ namespace yyAccess
             int _26 = ((col - 1) % 26);
 
             if (col > 26)
-                column = "" + (char)(_26_exp + 65) + (char)(_26 + 65);
+                column = "" + (char)(_26_exp + 64) + (char)(_26 + 65);
             else
                 column = "" + (char)(_26 + 65);
 

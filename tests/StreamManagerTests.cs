@@ -88,5 +88,12 @@ namespace yyAccess.Tests
             string xml = new StreamReader(xlsx.GetPart(sheet).GetStream()).ReadToEnd();
             Assert.EndsWith("<sheetData></sheetData></worksheet>", xml);
         }
+
+        [Fact]
+        public void ExcelColumnNamesColumnsUpToZZ()
+        {
+            int[] cols = { 1, 26, 27, 28, 52, 53, 702 };
+            Assert.Equal(new[] { "A", "Z", "AA", "AB", "AZ", "BA", "ZZ" }, Array.ConvertAll(cols, streamManager.ExcelColumn));
+        }
     }
 }

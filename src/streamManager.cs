@@ -39,15 +39,9 @@ namespace yyAccess
             byte[] b;
 
             bufLen = nbytes / 2;
-                int i2;
-                if ((uint)(bufLen + 1) <= 2147483647u)
-                    i2 = (int)(uint)(bufLen + 1) * 2;
-                else
-                    i2 = -1;
-                 
                  // Room for bufLen chars plus a terminating null, two bytes each; for nbytes of 10
                  // that is (5 + 1) * 2 = 12 bytes.
-                 uptr = (IntPtr)Module1.bxx((uint)i2);
+                 uptr = (IntPtr)Module1.bxx((uint)((bufLen + 1) * 2));
                        
             ptr = (char * )uptr;
 

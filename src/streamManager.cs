@@ -55,11 +55,11 @@ namespace yyAccess
       
             // A leading U+FEFF in the buffer is skipped when the string is built, so it is never
             // passed to the target encoding.
-            int j = ((*ptr) == 0xfeff) ? 1 : 0;
+            int start = ((*ptr) == 0xfeff) ? 1 : 0;
 
             // The target encoding's own byte-order mark is written only when the buffer started
             // with U+FEFF and write_BOM is set; other encodings get no mark.
-            if ((j!=0)&& write_BOM)
+            if ((start!=0)&& write_BOM)
                 {
                     byte[] tmp = null;
                     if (enc == Encoding.UTF7)
@@ -82,7 +82,7 @@ namespace yyAccess
                         g_bw.Write(tmp);
                 }
 
-            string s = new string(ptr, j, bufLen-j);
+            string s = new string(ptr, start, bufLen-start);
 
             b = null;
             if (s.Length > 0)
@@ -136,13 +136,13 @@ namespace yyAccess
         public static string ExcelColumn(int col)
         {
             string column;
-            int _26_exp = ((col - 1) / 26);
-            int _26 = ((col - 1) % 26);
+            int first = ((col - 1) / 26);
+            int last = ((col - 1) % 26);
 
             if (col > 26)
-                column = "" + (char)(_26_exp + 64) + (char)(_26 + 65);
+                column = "" + (char)(first + 64) + (char)(last + 65);
             else
-                column = "" + (char)(_26 + 65);
+                column = "" + (char)(last + 65);
 
             return column;
         }

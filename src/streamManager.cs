@@ -120,8 +120,7 @@ namespace yyAccess
             // The output file starts as a copy of the embedded workbook template and is then
             // opened as a package, so sheets can be added to it.
             file = Resources.sample_xlsx;
-            FileStream FD = null;
-            FD = new FileStream(filename, FileMode.Create);
+            FileStream FD = new FileStream(filename, FileMode.Create);
             FD.Write(file, 0, file.Length);
             FD.Close();
             xlsx_zip = Package.Open(filename, FileMode.OpenOrCreate);
@@ -172,8 +171,7 @@ namespace yyAccess
         public static bool ZIPopenPart(string partname)
         {
 
-            Uri uri = null;
-            uri = PackUriHelper.CreatePartUri(new Uri(partname, UriKind.Relative));
+            Uri uri = PackUriHelper.CreatePartUri(new Uri(partname, UriKind.Relative));
             // An existing part with the same name is removed first, so each part is written from
             // scratch.
             if (zip.PartExists(uri))

@@ -21,17 +21,16 @@ namespace yyAccess
             }
 
             if (enc == Encoding.Unicode)
-                {
-                    
-                    int skip = 0;
-                    // Unicode output is copied as-is, so a leading FF FE pair is the UTF-16 mark
-                    // and is dropped unless write_BOM is set.
-                    if ((g_buffer[0] == 0xff) && (g_buffer[1] == 0xfe))
-                        skip = write_BOM ? 0 : 2;
-                
-                    g_bw.Write(g_buffer, skip, nbytes - skip);
-                    return;
-                }
+            {
+                int skip = 0;
+                // Unicode output is copied as-is, so a leading FF FE pair is the UTF-16 mark
+                // and is dropped unless write_BOM is set.
+                if ((g_buffer[0] == 0xff) && (g_buffer[1] == 0xfe))
+                    skip = write_BOM ? 0 : 2;
+
+                g_bw.Write(g_buffer, skip, nbytes - skip);
+                return;
+            }
 
             IntPtr uptr;
             char * ptr;
@@ -39,20 +38,20 @@ namespace yyAccess
             byte[] b;
 
             bufLen = nbytes / 2;
-                 // Room for bufLen chars plus a terminating null, two bytes each; for nbytes of 10
-                 // that is (5 + 1) * 2 = 12 bytes.
-                 uptr = (IntPtr)Module1.bxx((uint)((bufLen + 1) * 2));
-                       
+            // Room for bufLen chars plus a terminating null, two bytes each; for nbytes of 10
+            // that is (5 + 1) * 2 = 12 bytes.
+            uptr = (IntPtr)Module1.bxx((uint)((bufLen + 1) * 2));
+
             ptr = (char * )uptr;
 
             for (i = 0; i < bufLen; i++){
-                   // The buffer holds little-endian UTF-16, so the low byte comes first; bytes
-                   // 0x41 0x00 become 'A'. An odd trailing byte is dropped.
-                   ptr[i] = (char)(g_buffer[i*2+1] << 8 | g_buffer[i*2]);
-                }
+                // The buffer holds little-endian UTF-16, so the low byte comes first; bytes
+                // 0x41 0x00 become 'A'. An odd trailing byte is dropped.
+                ptr[i] = (char)(g_buffer[i*2+1] << 8 | g_buffer[i*2]);
+            }
 
-            ptr[bufLen] = '\0';        
-      
+            ptr[bufLen] = '\0';
+
             // A leading U+FEFF in the buffer is skipped when the string is built, so it is never
             // passed to the target encoding.
             int start = ((*ptr) == 0xfeff) ? 1 : 0;
@@ -60,41 +59,41 @@ namespace yyAccess
             // The target encoding's own byte-order mark is written only when the buffer started
             // with U+FEFF and write_BOM is set; other encodings get no mark.
             if ((start!=0)&& write_BOM)
+            {
+                byte[] tmp = null;
+                if (enc == Encoding.UTF7)
                 {
-                    byte[] tmp = null;
-                    if (enc == Encoding.UTF7)
-                    {
-                        tmp = new byte[4];
-                        tmp[0] = (byte)0x2B;
-                        tmp[1] = (byte)0x2F;
-                        tmp[2] = (byte)0x76;
-                        tmp[3] = (byte)0x38;
-                    }
-                    else if (enc == Encoding.UTF8)
-                    {
-                        tmp = new byte[3];
-                        tmp[0] = (byte)0xEF;
-                        tmp[1] = (byte)0xBB;
-                        tmp[2] = (byte)0xBF;
-                    }
-
-                    if (tmp != null)
-                        g_bw.Write(tmp);
+                    tmp = new byte[4];
+                    tmp[0] = (byte)0x2B;
+                    tmp[1] = (byte)0x2F;
+                    tmp[2] = (byte)0x76;
+                    tmp[3] = (byte)0x38;
                 }
+                else if (enc == Encoding.UTF8)
+                {
+                    tmp = new byte[3];
+                    tmp[0] = (byte)0xEF;
+                    tmp[1] = (byte)0xBB;
+                    tmp[2] = (byte)0xBF;
+                }
+
+                if (tmp != null)
+                    g_bw.Write(tmp);
+            }
 
             string s = new string(ptr, start, bufLen-start);
 
             b = null;
             if (s.Length > 0)
                 b = enc.GetBytes(s);
-               
+
             if (b != null)
                 g_bw.Write(b);
 
-           // The block from Module1.bxx is handed back here; the early returns above never
-           // allocate it.
-           Module1.bvj((void*)uptr);
-           return;
+            // The block from Module1.bxx is handed back here; the early returns above never
+            // allocate it.
+            Module1.bvj((void*)uptr);
+            return;
         }
 
         public static bool openStream(string filename)
@@ -126,7 +125,7 @@ namespace yyAccess
             xlsx_zip = Package.Open(filename, FileMode.OpenOrCreate);
             xlsx_sheet_count = 1;
             return true;
-        } 
+        }
 
         /// <summary>
         /// Turns a 1-based column number into letters: 1 is "A", 26 is "Z", 28 is "AB". Only two
@@ -147,14 +146,14 @@ namespace yyAccess
         }
 
         public static void XLSXcloseSheet()
-        {         
-            
+        {
+
             byte[] b;
 
             b = Encoding.UTF8.GetBytes(Resources.worksheet_xml_template_tail);
 
             g_bw.Write(b);
-            
+
             g_bw.Close();
 
             return;
